@@ -62,8 +62,9 @@ public sealed class PushServer : IDisposable
             Dictionary<int, byte[]> items = new();
             for (int i = 0, length; i < frame.Length; i += 3 + length)
                 items[frame[i]] = frame.AsSpan(i + 3, length = BinaryPrimitives.ReadUInt16BigEndian(frame.AsSpan(i + 1))).ToArray();
-            Apns.Enqueue((Convert.ToHexStringLower(items[1]), Encoding.UTF8.GetString(items[2])));
-            Console.WriteLine($"APNs {Apns.Last()}");
+            (string, string) notification = (Convert.ToHexStringLower(items[1]), Encoding.UTF8.GetString(items[2]));
+            Apns.Enqueue(notification);
+            Console.WriteLine($"APNs {notification}");
         }
     }
 
@@ -84,8 +85,9 @@ public sealed class PushServer : IDisposable
         {
             HttpListenerContext context = await _gcm.GetContextAsync();
             JsonNode body = JsonNode.Parse(context.Request.InputStream);
-            Gcm.Enqueue((context.Request.Headers["Authorization"], body.ToJsonString()));
-            Console.WriteLine($"GCM {Gcm.Last()}");
+            (string, string) request = (context.Request.Headers["Authorization"], body.ToJsonString());
+            Gcm.Enqueue(request);
+            Console.WriteLine($"GCM {request}");
             JsonArray results = new();
             foreach (string id in body["registration_ids"].AsArray().GetValues<string>())
                 results.Add(_args.Contains(id) ? new JsonObject { ["error"] = "NotRegistered" }
