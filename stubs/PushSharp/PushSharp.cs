@@ -81,14 +81,15 @@ namespace PushSharp.Apple
         protected override void Send(ApnsNotification notification)
         {
             MemoryStream frame = new();
+            frame.Write([2, 0, 0, 0, 0]);
             void Item(byte id, byte[] data) => frame.Write([id, (byte)(data.Length >> 8), (byte)data.Length, .. data]);
             Item(1, Convert.FromHexString(notification.DeviceToken));
             Item(2, Encoding.UTF8.GetBytes(notification.Payload.ToString(Formatting.None)));
             Item(3, BitConverter.GetBytes(++_identifier));
-            byte[] head = [2, 0, 0, 0, 0];
-            BinaryPrimitives.WriteInt32BigEndian(head.AsSpan(1), (int)frame.Length);
+            byte[] bytes = frame.ToArray();
+            BinaryPrimitives.WriteInt32BigEndian(bytes.AsSpan(1), bytes.Length - 5);
             _stream ??= configuration.Connect("gateway", 2195);
-            _stream.Write([.. head, .. frame.ToArray()]);
+            _stream.Write(bytes);
         }
 
         public void Dispose() => _stream?.Dispose();
