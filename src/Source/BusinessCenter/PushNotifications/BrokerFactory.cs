@@ -16,11 +16,11 @@ namespace Alrinor.Spider.BusinessCenter.PushNotifications.Impl
             Assembly entryAssembly = Assembly.GetEntryAssembly();
             if (entryAssembly != null && !string.IsNullOrEmpty(appSettings["SBC:push.apn.certificateFile"]))
             {
-                string currentDirectory = Path.GetDirectoryName(new Uri(entryAssembly.CodeBase).LocalPath) ?? Environment.CurrentDirectory;
-                string path = Path.Combine(currentDirectory, appSettings["SBC:push.apn.certificateFile"]);
-                byte[] buffer = File.ReadAllBytes(path);
-                bool flag = bool.Parse(appSettings["SBC:push.apn.useProduction"]);
-                settingsAPN = new SettingsAPN(flag, buffer, appSettings["SBC:push.apn.certificatePass"]);
+                string assemblyDirectory = Path.GetDirectoryName(new Uri(entryAssembly.CodeBase).LocalPath) ?? Environment.CurrentDirectory;
+                string path = Path.Combine(assemblyDirectory, appSettings["SBC:push.apn.certificateFile"]);
+                byte[] certificateBytes = File.ReadAllBytes(path);
+                bool useProduction = bool.Parse(appSettings["SBC:push.apn.useProduction"]);
+                settingsAPN = new SettingsAPN(useProduction, certificateBytes, appSettings["SBC:push.apn.certificatePass"]);
             }
             if (appSettings["SBC:push.gcm.url"] != null)
             {
