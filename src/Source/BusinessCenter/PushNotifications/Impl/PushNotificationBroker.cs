@@ -22,20 +22,18 @@ namespace Alrinor.Spider.BusinessCenter.PushNotifications.Impl
         internal PushNotificationBroker(SettingsAPN settingsAPN, SettingsGCM settingsGCM, Action<string> unregisterHandler, 
             Action<string, string> registerUpdateHandler, Action<Exception> exceptionLogger)
         {
-            // ReSharper disable once InconsistentNaming
-            Action<string> unregister = unregisterHandler;
             if (settingsAPN != null)
             {
                 _apnBroker = new ApnsServiceBroker(GetAPNConfig(settingsAPN));
                 _apnBroker.Start();
-                if (unregister != null)
+                if (unregisterHandler != null)
                 {
                     _apnFeedbackTimer = new Timer(_ =>
                     {
                         try
                         {
                             FeedbackService feedbackService = new FeedbackService(GetAPNConfig(settingsAPN));
-                            feedbackService.FeedbackReceived += (deviceToken, timestamp) => unregister(deviceToken);
+                            feedbackService.FeedbackReceived += (deviceToken, timestamp) => unregisterHandler(deviceToken);
                             feedbackService.Check();
                         }
                         catch (Exception ex)
@@ -67,7 +65,7 @@ namespace Alrinor.Spider.BusinessCenter.PushNotifications.Impl
                         string newDeviceToken = expiredException.NewSubscriptionId;
                         if (string.IsNullOrWhiteSpace(newDeviceToken))
                         {
-                            unregister?.Invoke(oldDeviceToken);
+                            unregisterHandler?.Invoke(oldDeviceToken);
                         }
                         else
                         {
