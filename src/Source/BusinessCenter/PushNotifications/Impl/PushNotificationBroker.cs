@@ -80,8 +80,8 @@ namespace Alrinor.Spider.BusinessCenter.PushNotifications.Impl
 
         private static ApnsConfiguration GetAPNConfig(SettingsAPN settingsAPN)
         {
-            ApnsConfiguration.ApnsServerEnvironment modus = settingsAPN.UseProduction ? ApnsConfiguration.ApnsServerEnvironment.Production : ApnsConfiguration.ApnsServerEnvironment.Sandbox;
-            return new ApnsConfiguration(modus, settingsAPN.CertificateBytes, settingsAPN.CertificatePassword, true);
+            ApnsConfiguration.ApnsServerEnvironment environment = settingsAPN.UseProduction ? ApnsConfiguration.ApnsServerEnvironment.Production : ApnsConfiguration.ApnsServerEnvironment.Sandbox;
+            return new ApnsConfiguration(environment, settingsAPN.CertificateBytes, settingsAPN.CertificatePassword, true);
         }
 
         void IDisposable.Dispose()
